@@ -273,6 +273,13 @@ namespace EvnoTec.NLAT.Utils
     }
 
     /// <summary>
+    /// One user's borrow of a BorrowInfo's feature; only the count of them is read.
+    /// </summary>
+    public class UserBorrowInfo
+    {
+    }
+
+    /// <summary>
     /// Difference between two usage snapshots, stamped with local time when it was created.
     /// </summary>
     public class UsageChange
