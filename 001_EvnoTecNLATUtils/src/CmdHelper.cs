@@ -9,10 +9,10 @@ namespace EvnoTec.NLAT.Utils
     public class CmdHelper
     {
         /// <summary>
-        /// Builds the path from the system drive, the first three characters such as "C:\", and the
-        /// fixed v4.0 InstallUtil path.
+        /// Builds the path from the Windows folder, such as "C:\WINDOWS", and the fixed v4.0
+        /// InstallUtil path. Under Mono the Windows folder is "", so the path names no file.
         /// </summary>
-        private static string _dotNetPath = Environment.SystemDirectory.Substring(0, 3) + "WINDOWS\\Microsoft.NET\\Framework" + "\\v4.0.30319\\InstallUtil.exe";
+        private static string _dotNetPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Microsoft.NET\\Framework" + "\\v4.0.30319\\InstallUtil.exe";
         
         /// <summary>
         /// Uninstalls first so that installing again doesn't fail on an existing service. All
