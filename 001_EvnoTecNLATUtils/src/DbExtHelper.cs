@@ -102,10 +102,10 @@ namespace EvnoTec.NLAT.Utils
             {
                 cfg.Server = (string)r1["host"];
 
-                // Falls back to 25 only when the port text fails to parse, since TryParse writes 0
-                // to the out value on failure.
-                UInt32 port = 25;
-                UInt32.TryParse((string)r1["port"], out port);
+                // Falls back to 25 when the port text is empty or fails to parse; TryParse writes 0
+                // to the out value on failure, so the fallback is set after it.
+                UInt32 port;
+                if (!UInt32.TryParse((string)r1["port"], out port)) port = 25;
 
                 cfg.Port = port;
                 // Only the exact lowercase text "true" enables SSL.
