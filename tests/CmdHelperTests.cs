@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using EvnoTec.NLAT.Utils;
 using Xunit;
 
@@ -29,6 +30,11 @@ namespace EvnoTec.NLAT.Tests
 
             Assert.Contains("first", output);
             Assert.Contains("second", output);
+
+            // More error output than a pipe holds must not block the shell.
+            Task<string> noisy = Task.Run(() => CmdHelper.Cmd(new[] { "head -c 200000 /dev/zero >&2", "echo done" }));
+            Assert.True(noisy.Wait(30000));
+            Assert.Contains("done", noisy.Result);
         }
 
         [Fact]
@@ -76,6 +82,11 @@ namespace EvnoTec.NLAT.Tests
             Assert.True(WaitFor(() => IPHelper.IsIpOutdate(0)));
             Assert.Equal("127.0.0.1", IPHelper.GetIp(Dns.GetHostEntry("127.0.0.1").HostName));
             Assert.Equal("", IPHelper.GetIp("no-such-host.invalid"));
+
+            // An empty table ends the search at once.
+            File.WriteAllText(table, "");
+            IPHelper.GetAllKnownIp();
+            Assert.True(IPHelper.IsIpOutdate(0));
         }
     }
 }

@@ -271,6 +271,22 @@ namespace EvnoTec.NLAT.Tests
         }
 
         [Fact]
+        public void MergeDbTakesASourceWithoutLostTable()
+        {
+            string source = Scenario();
+            using (DBHelper db = new DBHelper(source, true))
+            {
+                db.ExecuteNonQuery("DROP TABLE lost;");
+            }
+            using (DBHelper db = new DBHelper(NewPath(), true))
+            {
+                db.mergeDb(CopyOf(source), false);
+
+                Assert.Equal(new long[] { 3, 6, 5, 0, 3 }, new[] { "applies", "usages", "features", "lost", "denied" }.Select(t => Count(db, t)));
+            }
+        }
+
+        [Fact]
         public void WritesThroughAReadOnlyHelperRollBack()
         {
             string path = Scenario();

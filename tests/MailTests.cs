@@ -3,6 +3,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using EvnoTec.NLAT.Utils;
 using netDumbster.smtp;
 using Xunit;
@@ -66,6 +67,29 @@ namespace EvnoTec.NLAT.Tests
             MailCfg cfg = ReadMailConfig("", "TRUE", "");
 
             Assert.Equal(new object[] { 25u, false, "nlat@example.test" }, new object[] { cfg.Port, cfg.UseSSL, cfg.ToAddress });
+        }
+
+        [Fact]
+        public void DbExtHelperKeepsItsWritesAndAFailedOpenFreesItsLock()
+        {
+            Assert.ThrowsAny<SQLiteException>(() => new DbExtHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "none.db")));
+
+            string path = Path.GetTempFileName();
+            // On another thread, as the lock is re-entrant on this one.
+            Task<MailCfg> read = Task.Run(() =>
+            {
+                using (var db = new DbExtHelper(path))
+                {
+                    db.ExecuteNonQuery(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mail_config.sql")));
+                    db.ExecuteNonQuery("INSERT INTO tb_mail_config(configName, host) VALUES('default', 'smtp.example.test');");
+                }
+                using (var db = new DbExtHelper(path))
+                {
+                    return db.getMailConfig();
+                }
+            });
+            Assert.True(read.Wait(10000));
+            Assert.Equal("smtp.example.test", read.Result.Server);
         }
 
         [Fact]

@@ -71,6 +71,9 @@ namespace EvnoTec.NLAT.Tests
             Assert.Equal("ZW3D_LITE", ZW3DProductDefinition.GetProductName(3));
             Assert.Equal("ZW3D_ALL", ZW3DProductDefinition.GetProductName(ZW3DProductDefinition.GetModuleEnum(ZW3DProductDefinition.Modules)));
             Assert.Equal("", ZW3DProductDefinition.GetProductName(2));
+            // The modules of a licence, named as in Modules, motion included.
+            string[] adv = ZW3DProductDefinition.ProductModules["ZW3D_ADV"].Select(m => m.ToUpperInvariant()).ToArray();
+            Assert.Equal("ZW3D_ADV", ZW3DProductDefinition.GetProductName(ZW3DProductDefinition.GetModuleEnum(adv)));
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace EvnoTec.NLAT.Utils
 
         /// <summary>
         /// Sends each line to a hidden shell, then "exit" so that ReadToEnd can finish. Standard
-        /// error is redirected but never read, so heavy error output could block the shell.
+        /// error is read in the background and dropped, so heavy error output can't block the shell.
         /// </summary>
         public static string Cmd(string[] cmd)
         {
@@ -78,6 +78,7 @@ namespace EvnoTec.NLAT.Utils
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
             p.Start();
+            p.BeginErrorReadLine();
             p.StandardInput.AutoFlush = true;
 
             for (int i = 0; i < cmd.Length; i++)
@@ -106,6 +107,7 @@ namespace EvnoTec.NLAT.Utils
             // Output is read before waiting, so the child cannot block on a full output pipe.
             string ret = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
+            p.Close();
             return ret;
         }
 
@@ -123,6 +125,7 @@ namespace EvnoTec.NLAT.Utils
                     {
                         _pro.Kill();
                     }
+                    _pro.Close();
                 }
             }
             return result;

@@ -117,11 +117,19 @@ namespace EvnoTec.NLAT.Utils
             // the same thread and works because Monitor is re-entrant. An instance created on
             // another thread blocks until the first is disposed.
             Monitor.Enter(dbLock);
-            _dbConnection.Open();
-            // Every command in this class runs inside this single transaction. Nothing is written
-            // to the file until Dispose commits, so a writer that is never disposed loses all its
-            // inserts.
-            _tran = _dbConnection.BeginTransaction();
+            try
+            {
+                _dbConnection.Open();
+                // Every command in this class runs inside this single transaction. Nothing is
+                // written to the file until Dispose commits, so a writer that is never disposed
+                // loses all its inserts.
+                _tran = _dbConnection.BeginTransaction();
+            }
+            catch
+            {
+                Monitor.Exit(dbLock);
+                throw;
+            }
         }
 
         /// <summary>
@@ -129,21 +137,27 @@ namespace EvnoTec.NLAT.Utils
         /// </summary>
         public void Dispose()
         {
-            // Writers commit and readers roll back. Any write made through a helper opened with
-            // bForWrite false is therefore always discarded.
-            if (_forWrite)
+            try
             {
-                _tran.Commit();
-            }
-            else
-            {
-                _tran.Rollback();
-            }
+                // Writers commit and readers roll back. Any write made through a helper opened
+                // with bForWrite false is therefore always discarded.
+                if (_forWrite)
+                {
+                    _tran.Commit();
+                }
+                else
+                {
+                    _tran.Rollback();
+                }
 
-            _dbConnection.Close();
-            // The lock must be released on the same thread that ran the constructor, or
-            // Monitor.Exit throws. If Commit or Close throws first, the lock stays held.
-            Monitor.Exit(dbLock);
+                _dbConnection.Close();
+            }
+            finally
+            {
+                // The lock must be released on the same thread that ran the constructor, or
+                // Monitor.Exit throws.
+                Monitor.Exit(dbLock);
+            }
         }
 
         /// <summary>
@@ -1092,16 +1106,19 @@ namespace EvnoTec.NLAT.Utils
         public void mergeDb(string dbPath, bool bIgnoreDup)
         {
             bool bHasDeniedInSrc = false;
+            bool bHasLostInSrc = false;
 
-            // The source is opened read-only just to probe for denied. This nests inside the lock
-            // this instance already holds and is disposed before ATTACH.
+            // The source is opened read-only just to probe for denied and lost. This nests inside
+            // the lock this instance already holds and is disposed before ATTACH.
             using (DBHelper dbSrc = new DBHelper(dbPath, false))
             {
-                // to determine whether denied db table exists in source db
+                // to determine whether denied and lost db tables exist in source db
                 bHasDeniedInSrc = dbSrc.tableExists("denied");
+                bHasLostInSrc = dbSrc.tableExists("lost");
             }
-            // create denied if not present
+            // create denied and lost if not present
             createDeniedTableIfNotExists();
+            createLostTableIfNotExists();
             
             // Each merge uses a fresh alias, so repeated merges on one helper don't collide with
             // an earlier ATTACH, which is never detached.
@@ -1131,8 +1148,7 @@ namespace EvnoTec.NLAT.Utils
             string strMergeApplies;
             string strMergeFeatures = string.Format("INSERT INTO features SELECT * from {0}.features", otherDbAlias);
             string strMergeUsages;
-            // The lost INSERT assumes the source has a lost table. Files made by this constructor
-            // always do.
+            // The lost table is created on first use, so an older source may lack it.
             string strMergeLost = string.Format("INSERT INTO lost SELECT * from {0}.lost", otherDbAlias);
             string strMergeDenied = string.Format("INSERT INTO denied SELECT * from {0}.denied", otherDbAlias);
             // mergin considered
@@ -1168,7 +1184,10 @@ namespace EvnoTec.NLAT.Utils
             }
 
             n = ExecuteNonQuery(strMergeFeatures);
-            n = ExecuteNonQuery(strMergeLost);
+            if (bHasLostInSrc)
+            {
+                n = ExecuteNonQuery(strMergeLost);
+            }
             if (bHasDeniedInSrc)
             {
                 n = ExecuteNonQuery(strMergeDenied);

@@ -23,23 +23,36 @@ namespace EvnoTec.NLAT.Utils
             _dbPath = dbPath;
 
             _dbConnection = new SQLiteConnection(buildConnectionString(_dbPath), true);
-            // The lock is taken before Open; if Open or BeginTransaction throws, the constructor
-            // leaves the lock held and no Dispose can release it.
+            // The lock is taken before Open; if Open or BeginTransaction throws, it is released
+            // again, as no Dispose follows.
             System.Threading.Monitor.Enter(dbLock);
-            _dbConnection.Open();
+            try
+            {
+                _dbConnection.Open();
 
-            _tran = _dbConnection.BeginTransaction();
+                _tran = _dbConnection.BeginTransaction();
+            }
+            catch
+            {
+                System.Threading.Monitor.Exit(dbLock);
+                throw;
+            }
         }
 
         public void Dispose()
         {
-            // Every change made through this helper is rolled back here, so ExecuteNonQuery
-            // results never persist.
-            _tran.Rollback();
-            _dbConnection.Close();
-            // Must run on the thread that entered the lock in the constructor, or Monitor.Exit
-            // throws.
-            System.Threading.Monitor.Exit(dbLock);
+            try
+            {
+                // Every change made through this helper is committed here.
+                _tran.Commit();
+                _dbConnection.Close();
+            }
+            finally
+            {
+                // Must run on the thread that entered the lock in the constructor, or Monitor.Exit
+                // throws.
+                System.Threading.Monitor.Exit(dbLock);
+            }
         }
 
         public SQLiteDataReader ExecuteReader(string sql)
@@ -117,6 +130,7 @@ namespace EvnoTec.NLAT.Utils
                 cfg.Password = (string)r1["authPass"];
                 break;
             }
+            r1.Close();
 
             // read tb_mail_data
             SQLiteCommand cmd2 = new SQLiteCommand(_dbConnection);
@@ -132,6 +146,7 @@ namespace EvnoTec.NLAT.Utils
                     break;
                 }
             }
+            r2.Close();
 
             return cfg;
         }

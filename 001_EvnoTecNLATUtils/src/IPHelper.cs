@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
@@ -18,6 +19,10 @@ namespace EvnoTec.NLAT.Utils
         /// </summary>
         static DateTime _lastSearchTime = DateTime.Now;
         static bool _done = true;
+        /// <summary>
+        /// Interface searches still running, plus one while StartGetAllIp is queuing them.
+        /// </summary>
+        static int _pendingSearches = 0;
 
         public static void GetAllKnownIp()
         {
@@ -28,9 +33,12 @@ namespace EvnoTec.NLAT.Utils
             Regex mPattern = new Regex(@"(\d+\.\d+\.\d+\.\d+)\s+([\da-fA-F]{2}(-[\da-fA-F]{2}){5})");
             MatchCollection mc = mPattern.Matches(resultString);
 
-            // With no matches the done flag stays false, so IsIpOutdate returns false until
-            // another search completes.
-            if (mc.Count == 0) return;
+            // With no matches there is nothing to wait for, so the search is done at once.
+            if (mc.Count == 0)
+            {
+                _done = true;
+                return;
+            }
 
             List<Task> taskList = new List<Task>();
             foreach (Match m in mc)
@@ -53,6 +61,7 @@ namespace EvnoTec.NLAT.Utils
         {
             _lastSearchTime = DateTime.Now;
             _done = false;
+            Interlocked.Increment(ref _pendingSearches);
 
             NetworkInterface[] fNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface adapter in fNetworkInterfaces)
@@ -75,6 +84,9 @@ namespace EvnoTec.NLAT.Utils
                     SearchIP(baseIp);
                 }
             }
+
+            // The last search to finish marks the whole search done; with none it is done here.
+            if (Interlocked.Decrement(ref _pendingSearches) == 0) _done = true;
         }
 
         /// <summary>
@@ -113,6 +125,7 @@ namespace EvnoTec.NLAT.Utils
 
         private static void SearchIP(String baseIp)
         {
+            Interlocked.Increment(ref _pendingSearches);
             List<Task> taskList = new List<Task>();
             // Queues 255 × 255 = 65025 reverse lookups per interface address.
             for (int i = 1; i <= 255; i++)
@@ -127,7 +140,7 @@ namespace EvnoTec.NLAT.Utils
 
             Task.Factory.ContinueWhenAll(taskList.ToArray(), completedTasks =>
             {
-                _done = true;
+                if (Interlocked.Decrement(ref _pendingSearches) == 0) _done = true;
             }
             );
         }

@@ -66,9 +66,9 @@ namespace EvnoTec.NLAT.Utils
                 }
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(ex.Message);
+                throw;
             }
         }
 
@@ -220,9 +220,9 @@ namespace EvnoTec.NLAT.Utils
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(ex.Message);
+                throw;
             }
         }
         /// <summary>
@@ -549,7 +549,7 @@ namespace EvnoTec.NLAT.Utils
 					"ZW3D_ECAD_MCAD",
 					"ZW3D_PIPING",
 					"ZW3D_HARNESS",
-					"ZW3D_Motion",
+					"ZW3D_MOTION",
 				}
 			},
 			{
