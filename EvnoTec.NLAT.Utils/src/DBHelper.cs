@@ -213,7 +213,7 @@ namespace EvnoTec.NLAT.Utils
         /// <param name="cmdText">sql command</param>
         /// <param name="values">parameters</param>
         /// <returns>count of affected rows or -1 if it is query</returns>
-        public int ExecutExecuteNonQueryeReader(String cmdText, SQLiteParameter[] values)
+        public int ExecuteNonQuery(String cmdText, SQLiteParameter[] values)
         {
             SQLiteCommand cmd = new SQLiteCommand(_dbConnection);
             cmd.Transaction = _tran;
@@ -363,7 +363,7 @@ namespace EvnoTec.NLAT.Utils
         {
             String strSql =
                 "UPDATE applies SET end=@end WHERE user=@user AND host=@host AND feature=@feature AND version=@version AND start=@start AND borrowend=@borrowend;";
-            ExecutExecuteNonQueryeReader(strSql, new SQLiteParameter[]{
+            ExecuteNonQuery(strSql, new SQLiteParameter[]{
                 new SQLiteParameter("@end", end),
                 new SQLiteParameter("@user", ui.User),
                 new SQLiteParameter("@host", ui.PcName),
@@ -430,7 +430,7 @@ namespace EvnoTec.NLAT.Utils
                 }
             }
             
-            ExecutExecuteNonQueryeReader(strSql, new SQLiteParameter[]{
+            ExecuteNonQuery(strSql, new SQLiteParameter[]{
                 new SQLiteParameter("@end", end),
                     });
         }
@@ -1066,7 +1066,7 @@ namespace EvnoTec.NLAT.Utils
             //insert to applies table
             foreach (object[] row in appliesRows)
             {
-                ExecutExecuteNonQueryeReader(strInsApplies, new SQLiteParameter[]{
+                ExecuteNonQuery(strInsApplies, new SQLiteParameter[]{
                     new SQLiteParameter("@feature", row[0]),
                     new SQLiteParameter("@version", row[1]),
                     new SQLiteParameter("@user", row[2]),
@@ -1091,7 +1091,7 @@ namespace EvnoTec.NLAT.Utils
             //insert to usages table
             foreach (object[] row in usagesRows)
             {
-                ExecutExecuteNonQueryeReader(strInsUsages, new SQLiteParameter[]{
+                ExecuteNonQuery(strInsUsages, new SQLiteParameter[]{
                     new SQLiteParameter("@timestamp", row[0]),
                     new SQLiteParameter("@applyid", row[1]),
                         });
@@ -1130,18 +1130,17 @@ namespace EvnoTec.NLAT.Utils
 
             // attach db to ready merging
             string strAttach = string.Format("ATTACH DATABASE @path as '{0}';", otherDbAlias);
-            int n = ExecutExecuteNonQueryeReader(strAttach, new SQLiteParameter[]{
+            ExecuteNonQuery(strAttach, new SQLiteParameter[]{
                 new SQLiteParameter("@path", dbPath),
                     });
 
             // optimize performing, help to create index for attached "other" db if needed
             if (bIgnoreDup)
             {
-                string strCreateIndex = "CREATE INDEX IF NOT EXISTS idx_applies ON {0}.applies(feature,version,user,host,start,end,borrowend,ipv4,ipv6);";
-                n = ExecuteNonQuery("CREATE INDEX IF NOT EXISTS idx_applies ON applies(feature,version,user,host,start,end,borrowend,ipv4,ipv6);");
+                ExecuteNonQuery("CREATE INDEX IF NOT EXISTS idx_applies ON applies(feature,version,user,host,start,end,borrowend,ipv4,ipv6);");
                 // The index is created in the attached file so the NOT EXISTS lookups can use it.
                 // The source file is opened with write access through this attach.
-                n = ExecuteNonQuery(string.Format("CREATE INDEX IF NOT EXISTS {0}.idx_applies ON applies(feature,version,user,host,start,end,borrowend,ipv4,ipv6);", otherDbAlias));
+                ExecuteNonQuery(string.Format("CREATE INDEX IF NOT EXISTS {0}.idx_applies ON applies(feature,version,user,host,start,end,borrowend,ipv4,ipv6);", otherDbAlias));
             }
 
             // make sql of "applyid" aware of index increasing
@@ -1177,20 +1176,20 @@ namespace EvnoTec.NLAT.Utils
             }
             else
             {
-                n = ExecuteNonQuery(strMergeApplies);
+                ExecuteNonQuery(strMergeApplies);
                 // The row count in usages is added without any duplicate check. Applies must be
                 // inserted first so the shifted ids exist.
-                n = ExecuteNonQuery(strMergeUsages);
+                ExecuteNonQuery(strMergeUsages);
             }
 
-            n = ExecuteNonQuery(strMergeFeatures);
+            ExecuteNonQuery(strMergeFeatures);
             if (bHasLostInSrc)
             {
-                n = ExecuteNonQuery(strMergeLost);
+                ExecuteNonQuery(strMergeLost);
             }
             if (bHasDeniedInSrc)
             {
-                n = ExecuteNonQuery(strMergeDenied);
+                ExecuteNonQuery(strMergeDenied);
             }
         }
         
