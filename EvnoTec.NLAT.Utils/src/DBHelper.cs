@@ -602,26 +602,26 @@ namespace EvnoTec.NLAT.Utils
                     o_Num++;
                 }
 
-                long o_Used = 0;
+                long o_IssuedInstants = 0;
                 long o_Issued = 0;
-                long o_IssueFault = 0;
+                long o_AverageIssued = 0;
                 if (dIssued.Count > 0)
                 {
-                    // o_Used here counts the instants with non-zero issued. The value reported is
-                    // the average issued count per such instant, in whole numbers. For example,
-                    // issued totals of 10, 10 and 11 give 31 / 3 = 10.
-                    o_Used = dIssued.Count(o => o.Value != 0);
+                    // The value reported is the average issued count per instant with non-zero
+                    // issued, in whole numbers. For example, issued totals of 10, 10 and 11 give
+                    // 31 / 3 = 10.
+                    o_IssuedInstants = dIssued.Count(o => o.Value != 0);
                     o_Issued = dIssued.Sum(o => o.Value);
-                    if (o_Used > 0)
+                    if (o_IssuedInstants > 0)
                     {
-                        o_IssueFault = o_Issued / o_Used; // maximum error of average in days range
+                        o_AverageIssued = o_Issued / o_IssuedInstants;
                     }
                 }
                 
                 // The fields are bucket start, bucket end, peak use, average use, distinct users
                 // and average issued. When the bucket has no feature rows, the peak and average
                 // are 0 because they are reset below.
-                objs.Add(new Row<DateTime, DateTime, long, double, long, long>(o_dtCur, o_dtNext, o_Max, o_Average, o_Num, o_IssueFault));
+                objs.Add(new Row<DateTime, DateTime, long, double, long, long>(o_dtCur, o_dtNext, o_Max, o_Average, o_Num, o_AverageIssued));
 
                 o_dtCur = o_dtNext;
                 o_dtNext = getNextDate(o_dtCur, ga);
@@ -723,11 +723,11 @@ namespace EvnoTec.NLAT.Utils
 
             // With no rows, objs.Count is 0. The average then becomes NaN (0/0 on doubles) rather
             // than throwing, and SD is also NaN.
-            double StrandardValue = tsTotal.TotalHours / objs.Count; //average time length
+            double averageHours = tsTotal.TotalHours / objs.Count; //average time length
             SD = 0; //standard deviation
             foreach (UserDetail item in objs)
             {
-                item.Deviation = item.TotalTime.TotalHours - StrandardValue;
+                item.Deviation = item.TotalTime.TotalHours - averageHours;
                 SD += Math.Pow(item.Deviation, 2);
             }
             // This is the population standard deviation, in hours, of each user's total time
@@ -1052,8 +1052,8 @@ namespace EvnoTec.NLAT.Utils
                 // New ids are assumed to be base+1, base+2 and so on, in read order. The applies
                 // inserts below must run in that same order and AUTOINCREMENT must continue from
                 // appidBase, or usages will point at the wrong checkouts.
-                long appidMereged = appidBase + count;
-                map.Add(appidSrc, appidMereged);
+                long appidMerged = appidBase + count;
+                map.Add(appidSrc, appidMerged);
 
                 appliesRows.Add(new object[] {
                     reader["feature"], reader["version"], reader["user"], reader["host"],
@@ -1085,8 +1085,8 @@ namespace EvnoTec.NLAT.Utils
             while (reader.Read())
             {
                 long appidSrc = (long)reader["applyid"];
-                long appidMereged = map[appidSrc];
-                usagesRows.Add(new object[] { reader["timestamp"], appidMereged });
+                long appidMerged = map[appidSrc];
+                usagesRows.Add(new object[] { reader["timestamp"], appidMerged });
             }
             //insert to usages table
             foreach (object[] row in usagesRows)
