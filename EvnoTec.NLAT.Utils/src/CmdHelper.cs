@@ -26,7 +26,7 @@ namespace EvnoTec.NLAT.Utils
             {
                 if (File.Exists(_dotNetPath))
                 {
-                    string tmp = Cmd(_dotNetPath, Args);
+                    Cmd(_dotNetPath, Args);
                     // Kills every process named cmd on the machine, not just ones started here.
                     CloseProcess("cmd");
                 }
@@ -55,7 +55,7 @@ namespace EvnoTec.NLAT.Utils
             {
                 if (File.Exists(_dotNetPath))
                 {
-                    string tmp = Cmd(_dotNetPath, Args);
+                    Cmd(_dotNetPath, Args);
                     CloseProcess("cmd");
                 }
             }
@@ -83,7 +83,7 @@ namespace EvnoTec.NLAT.Utils
 
             for (int i = 0; i < cmd.Length; i++)
             {
-                p.StandardInput.WriteLine(cmd[i].ToString());
+                p.StandardInput.WriteLine(cmd[i]);
             }
 
             p.StandardInput.WriteLine("exit");

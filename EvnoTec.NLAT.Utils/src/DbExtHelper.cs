@@ -122,7 +122,7 @@ namespace EvnoTec.NLAT.Utils
 
                 cfg.Port = port;
                 // Only the exact lowercase text "true" enables SSL.
-                cfg.UseSSL = (string)r1["secure"] == "true" ? true: false;
+                cfg.UseSSL = (string)r1["secure"] == "true";
                 cfg.FromAddress = (string)r1["authUser"];
                 // Alerts go to the sender's own address unless tb_mail_data supplies a recipient
                 // below.

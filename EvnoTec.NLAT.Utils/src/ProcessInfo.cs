@@ -329,13 +329,13 @@ namespace EvnoTec.NLAT.Utils
     }
     public class LmLogItem
     {
-        public LmLogItem(string n, string t, string d, string a, string m)
+        public LmLogItem(string name, string time, string date, string action, string errMsg)
         {
-            this.name = n;
-            this.time = t;
-            this.date = d;
-            this.action = a;
-            errMsg = m;
+            this.name = name;
+            this.time = time;
+            this.date = date;
+            this.action = action;
+            this.errMsg = errMsg;
         }
         public DateTime timestamp;
         public string name = "";
